@@ -154,7 +154,8 @@ public static class FwClient
             var body = await response.Content.ReadAsStringAsync(ct);
             try
             {
-                if (JsonDocument.Parse(body).RootElement is { ValueKind: JsonValueKind.Object } error
+                using var document = JsonDocument.Parse(body);
+                if (document.RootElement is { ValueKind: JsonValueKind.Object } error
                     && error.TryGetProperty("detail", out var detail))
                     throw new FwError(detail.ToString());
             }
