@@ -81,7 +81,7 @@ public class GenerateJobComponent : GH_Component
             // A single-year submission is assumed to return its job first in the list.
             DA.SetData(0, resp.Jobs[0].Id);
             DA.SetData(1, resp.TotalCreditsUsed);
-            Message = $"Submitted";
+            Message = "Submitted";
         }
         catch (FwError ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); }
         catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); }
